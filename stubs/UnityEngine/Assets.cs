@@ -217,8 +217,12 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public int sortingOrder { get; set; }
         public string sortingLayerName { get; set; } = "Default";
+        public int sortingLayerID { get; set; }
+        public Material sharedMaterial { get; set; }
         public bool isVisible => enabled && gameObject.activeInHierarchy;
     }
+
+    public sealed class Material : Object { }
 
     public sealed class SpriteRenderer : Renderer
     {
@@ -298,6 +302,9 @@ namespace UnityEngine
         public bool isPlaying => clip != null && endsAt >= 0f && (loop || Time.unscaledTime < endsAt);
         public void Play() => endsAt = Time.unscaledTime + (clip != null ? clip.length / Math.Max(0.01f, Math.Abs(pitch)) : 0f);
         public void Stop() => endsAt = -1f;
+        float pausedLeft = -1f;
+        public void Pause() { if (isPlaying) { pausedLeft = endsAt - Time.unscaledTime; endsAt = -1f; } }
+        public void UnPause() { if (pausedLeft >= 0f) { endsAt = Time.unscaledTime + pausedLeft; pausedLeft = -1f; } }
         public void PlayOneShot(AudioClip shot, float volumeScale = 1f) => lastOneShot = shot;
     }
 

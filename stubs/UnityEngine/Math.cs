@@ -222,6 +222,37 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
+    /// <summary>Parses "#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA" and a few colour names; anything else fails with clear black.</summary>
+    public static class ColorUtility
+    {
+        public static bool TryParseHtmlString(string text, out Color color)
+        {
+            color = new Color(0, 0, 0, 0);
+            if (string.IsNullOrEmpty(text)) return false;
+            switch (text.ToLowerInvariant())
+            {
+                case "white": color = Color.white; return true;
+                case "black": color = Color.black; return true;
+                case "red": color = Color.red; return true;
+                case "green": color = Color.green; return true;
+                case "blue": color = Color.blue; return true;
+                case "clear": color = Color.clear; return true;
+            }
+            if (text[0] != '#') return false;
+            string hex = text.Substring(1);
+            if (hex.Length == 3 || hex.Length == 4)
+            {
+                var wide = new System.Text.StringBuilder();
+                foreach (char ch in hex) wide.Append(ch).Append(ch);
+                hex = wide.ToString();
+            }
+            if ((hex.Length != 6 && hex.Length != 8) || !uint.TryParse(hex, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v)) return false;
+            if (hex.Length == 6) v = (v << 8) | 0xFF;
+            color = new Color((v >> 24) / 255f, ((v >> 16) & 0xFF) / 255f, ((v >> 8) & 0xFF) / 255f, (v & 0xFF) / 255f);
+            return true;
+        }
+    }
+
     public struct Color32 : IEquatable<Color32>
     {
         public byte r, g, b, a;
