@@ -32,7 +32,7 @@ namespace Albefen
         public Vector2 min, max;
     }
 
-    internal enum ControlScheme { Keys, Pad, Touch }
+    internal enum ControlScheme { Keyboard, Pad, Touch }
 
     /// <summary>One page of the almanac: the creature's number and picture, the facts
     /// that page holds, and whether the player has seen and caught one.</summary>

@@ -28,6 +28,17 @@ namespace Albefen
     {
         public string dir;
         public int id;
+
+        /// <summary>
+        /// True when this exit is the other end of a crossing out of zone `from`: it leads back
+        /// there. The cell left from is accepted for the pairing but not needed while each zone has
+        /// one exit per neighbour.
+        /// </summary>
+        public bool Crossing(Vector2Int cell, int from) => this.id == from;
+
+        /// <summary>The cell one step in from the exit, against the way it leads out.</summary>
+        public Vector2Int Base => Cell - (dir == "left" ? Vector2Int.left : dir == "right" ? Vector2Int.right
+            : dir == "up" ? Vector2Int.down : Vector2Int.up);
     }
 
     [Serializable]
@@ -60,6 +71,8 @@ namespace Albefen
         public string need;
         public int min, max, weight, radius;
         public int snowBonus;
+        /// <summary>Relative odds of this entry in the weighted wild pick.</summary>
+        public int chance;
     }
 
     [Serializable]
@@ -178,6 +191,12 @@ namespace Albefen
         /// like a wall. Inside, rows are indexed by y and then by x.
         /// </summary>
         public char Tile(Vector2Int p) => p.x < 0 || p.y < 0 || p.x >= this.width || p.y >= this.height ? '#' : this.rows[p.y][p.x];
+
+        /// <summary>
+        /// True when the tile is not '#' (cells past the edge read as '#'). Only the tile grid is
+        /// checked: residents, scenery and blocked points are the game's Walkable.
+        /// </summary>
+        public bool Walkable(Vector2Int p) => this.Tile(p) != '#';
     }
 
     [Serializable]

@@ -118,7 +118,7 @@ namespace Albefen
             if (mode != Mode.Field || transitioning) return;
             var door = NearbyBuilding();
             if (door != null) { ChangeBuilding(door); return; }
-            if (FacesRoomExit) { ChangeBuilding(null); return; }
+            if (FacesRoomExit) { ChangeBuilding(insideBuilding); return; }
             var resident = NearbyResident();
             if (resident != null) { Talk(resident); return; }
             if (NearMuseumCounter) { Museum(); return; }

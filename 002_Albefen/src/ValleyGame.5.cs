@@ -368,12 +368,13 @@ namespace Albefen
                 {
                     // The home-zone building keeps the exterior zone and makes no Room. Any other
                     // building gets a fresh Room on every entry, stored on building.room.
+                    outsideCell = cell;
                     insideBuilding = building; zone = building.zone == ValleyLocation.HomeZone ? exterior : (building.room = CreateRoom(building)).area;
                     cell = building.RoomDoor;
                 }
                 // Standing on RoomDoor faces down, which is every entry. Otherwise the facing is
                 // the offset from RoomDoor to the new cell.
-                progress.standing = cell; Facing = building.RoomDoor == cell ? Vector2Int.down : cell - building.RoomDoor;
+                progress.standing = cell; direction = building.RoomDoor == cell ? Vector2Int.down : cell - building.RoomDoor;
                 AttractCamera.Activity();
             });
         }

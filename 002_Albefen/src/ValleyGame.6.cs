@@ -645,7 +645,7 @@ namespace Albefen
 
 		// Tell once per save that a chapter has been reached; otherwise
 		// walk on.
-		private void StoryBeat(string flag, Action then)
+		private void StoryBeat(string flag, Action then = null)
 		{
 			// Array.Find gives a default tuple when no chapter matches, with a null Item1.
 			var chapter = Array.Find(Chapters, c => c.Item1 == flag);
@@ -667,7 +667,7 @@ namespace Albefen
 			// dialogue is left early.
 			Remember("viagi/" + flag);
 			Save();
-			Dialogue(chapter.Item3, chapter.Item4, then);
+			Dialogue(chapter.Item2, chapter.Item4, then);
 		}
 	}
 }

@@ -428,7 +428,7 @@ public sealed partial class ValleyGame : MonoBehaviour
 			hud.SetScheme(ControlScheme.Touch);
 		else if ((keyboard != null && keyboard.anyKey.wasPressedThisFrame) ||
 			(Mouse.current != null && Mouse.current.leftButton.wasPressedThisFrame && !UnityEngine.Device.Application.isMobilePlatform))
-			hud.SetScheme(ControlScheme.Keys);
+			hud.SetScheme(ControlScheme.Keyboard);
 		else if (pad != null && (pad.buttonSouth.wasPressedThisFrame || pad.buttonEast.wasPressedThisFrame ||
 			pad.startButton.wasPressedThisFrame || pad.selectButton.wasPressedThisFrame || pad.dpad.ReadValue().sqrMagnitude > 0.25f ||
 			pad.leftStick.ReadValue().sqrMagnitude > 0.25f))
@@ -468,7 +468,7 @@ public sealed partial class ValleyGame : MonoBehaviour
 		stepDuration = (running ? RunStep : WalkStep) * (diagonal ? 1.35f : 1f);
 		nextStep = Time.unscaledTime + stepDuration + 0.01f;
 		var next = cell + delta;
-		if (insideBuilding != null && next == insideBuilding.room.door) { ChangeBuilding(null); return; }
+		if (insideBuilding != null && next == insideBuilding.room.door) { ChangeBuilding(insideBuilding); return; }
 		var exit = EdgeExit(next);
 		if (exit != null) { Travel(exit); return; }
 		// The facing has already changed, so a bump turns the walker in place.

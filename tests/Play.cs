@@ -1,0 +1,40 @@
+// Starts the game the way the start does (host/Start.cs), each test in its own home folder, and reads
+// the game's own state back.
+using System.Reflection;
+using Albefen.Host;
+using Unity.Services.Authentication;
+using UnityEngine;
+
+namespace Albefen.Tests
+{
+    internal static class Play
+    {
+        const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+
+        public static ValleyGame Boot(string remoteConfig = null, bool keepHome = false)
+        {
+            if (!keepHome) Services.FreshHome(remoteConfig);
+            PlayerPrefs.Reload();
+            ValleyText.SetItalian(false);
+            AuthenticationService.Instance.SignOut();
+            return Start.Boot();
+        }
+
+        /// <summary>Runs the commands as typed at the start, and gives the screen after them.</summary>
+        public static string Do(params string[] commands)
+        {
+            foreach (var command in commands) Start.Command(command);
+            return Start.Screen();
+        }
+
+        public static T Get<T>(string field) => (T)typeof(ValleyGame).GetField(field, Any).GetValue(Start.Game);
+
+        public static void Set(string field, object value) => typeof(ValleyGame).GetField(field, Any).SetValue(Start.Game, value);
+
+        public static object Call(string method, params object[] arguments) =>
+            typeof(ValleyGame).GetMethod(method, Any, null, System.Array.ConvertAll(arguments, a => a.GetType()), null)
+                .Invoke(Start.Game, arguments);
+
+        public static Progress Progress => Get<Progress>("progress");
+    }
+}
