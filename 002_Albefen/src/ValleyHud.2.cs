@@ -394,10 +394,10 @@ namespace Albefen
             Hide();
             if (bestiaryRoot == null) { BuildBestiary(); }
             bestiaryBack = back; bestiaryEntries = entries;
+            bestiaryRoot.gameObject.SetActive(true);
             bestiaryTabs[0].GetComponentInChildren<Text>().text = "Tüte " + entries.Length;
             bestiaryTabs[1].GetComponentInChildren<Text>().text = "Viste " + entries.Count(entry => entry.seen);
             bestiaryTabs[2].GetComponentInChildren<Text>().text = "Ciapà " + entries.Count(entry => entry.caught);
-            bestiaryRoot.gameObject.SetActive(true);
             // Clears the column count and tab focus before filtering, so FilterBestiary can set
             // focus again when the list is empty.
             bestiaryColumns = 0; bestiaryTabFocus = -1; FilterBestiary(0); RefreshHints();
