@@ -3,6 +3,7 @@
 // plain picture of the screen: the visible texts, the mode, the zone and the player's cell.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -109,14 +110,15 @@ namespace Albefen.Host
             if (words.Length == 0 || words[0].StartsWith("#")) return true;
             var verb = words[0].ToLowerInvariant();
             int Number(int i, int fallback) => words.Length > i && int.TryParse(words[i], out var n) ? n : fallback;
+            float Seconds(int i) => words.Length > i && float.TryParse(words[i], NumberStyles.Float, CultureInfo.InvariantCulture, out var s) ? s : 1f;
             switch (verb)
             {
                 case "quit": case "exit": return false;
-                case "wait": Frames((int)(Number(1, 1) / Frame)); break;
+                case "wait": Frames((int)(Seconds(1) / Frame)); break;
                 case "key": InputFeed.Tap(Enum.Parse<Key>(words[1], true)); Frames(1); break;
                 case "hold":
                     var held = Keys.TryGetValue(words[1], out var k) ? k : Enum.Parse<Key>(words[1], true);
-                    InputFeed.Press(held); Frames((int)(Number(2, 1) / Frame)); InputFeed.Release(held);
+                    InputFeed.Press(held); Frames((int)(Seconds(2) / Frame)); InputFeed.Release(held);
                     break;
                 case "tap": InputFeed.PointerTap(new Vector2(Number(1, 0), Number(2, 0))); Frames(1); break;
                 case "cell":
@@ -126,8 +128,11 @@ namespace Albefen.Host
                     break;
                 case "click":
                     var caption = string.Join(" ", words.Skip(1));
-                    var target = UiFeed.ActiveButtons().FirstOrDefault(b =>
-                        b.GetComponentsInChildren<Text>().Any(t => t.text.Contains(caption, StringComparison.OrdinalIgnoreCase)));
+                    // The shortest matching caption wins, so a row is pressed before a box whose body holds the words.
+                    var target = UiFeed.ActiveButtons()
+                        .Select(b => (b, t: b.GetComponentsInChildren<Text>().Where(t => t.text.Contains(caption, StringComparison.OrdinalIgnoreCase))
+                            .Select(t => t.text.Length).DefaultIfEmpty(int.MaxValue).Min()))
+                        .Where(m => m.t < int.MaxValue).OrderBy(m => m.t).Select(m => m.b).FirstOrDefault();
                     if (target == null) Console.WriteLine("no button: " + caption); else UiFeed.Click(target);
                     break;
                 case "pad":

@@ -17,7 +17,7 @@ namespace Albefen.Tests
         static string Do(params string[] commands) => Play.Do(commands);
 
         /// <summary>Waits (at most 20 s) until the screen shows one of the texts.</summary>
-        static string Await(params string[] texts)
+        internal static string Await(params string[] texts)
         {
             for (var i = 0; i < 40 && !texts.Any(Start.Screen().Contains); i++) Do("wait 0.5");
             return Start.Screen();
@@ -31,7 +31,7 @@ namespace Albefen.Tests
         }
 
         /// <summary>Knocks the foe down to 1 HP and strikes it with the first move.</summary>
-        static string WinOne()
+        internal static string WinOne()
         {
             Fight.Enemy.hp = 1;
             Do("click Ataca", "ok");

@@ -4,6 +4,7 @@ using System.Reflection;
 using Albefen.Host;
 using Unity.Services.Authentication;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace Albefen.Tests
 {
@@ -17,6 +18,9 @@ namespace Albefen.Tests
             PlayerPrefs.Reload();
             ValleyText.SetItalian(false);
             AuthenticationService.Instance.SignOut();
+            // Devices outlive a boot: no pad, and no pointer left resting over where a button will be.
+            InputFeed.ConnectGamepad(false);
+            InputFeed.PointerMove(new Vector2(-1, -1));
             return Start.Boot();
         }
 

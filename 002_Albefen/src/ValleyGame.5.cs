@@ -375,6 +375,8 @@ namespace Albefen
                 // Standing on RoomDoor faces down, which is every entry. Otherwise the facing is
                 // the offset from RoomDoor to the new cell.
                 progress.standing = cell; direction = building.RoomDoor == cell ? Vector2Int.down : cell - building.RoomDoor;
+                // The room's painted floor and its people are shown; leaving reloads the street.
+                if (insideBuilding == null) LoadZone(exterior.id, cell); else { map.sprite = building.room?.sprite ?? map.sprite; PlaceWalker(cell); }
                 AttractCamera.Activity();
             });
         }
