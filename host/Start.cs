@@ -121,6 +121,9 @@ namespace Albefen.Host
                     InputFeed.Press(held); Frames((int)(Seconds(2) / Frame)); InputFeed.Release(held);
                     break;
                 case "tap": InputFeed.PointerTap(new Vector2(Number(1, 0), Number(2, 0))); Frames(1); break;
+                case "press":
+                    InputFeed.PointerDown(new Vector2(Number(1, 0), Number(2, 0))); Frames((int)(Seconds(3) / Frame)); InputFeed.PointerUp();
+                    break;
                 case "cell":
                     var camera = (Camera)Field("followCamera");
                     var screen = camera.WorldToScreenPoint(new Vector3(Number(1, 0) + 0.5f, -(Number(2, 0) + 0.5f), 0f));
@@ -156,6 +159,8 @@ namespace Albefen.Host
         public static void Main(string[] args)
         {
             var input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
+            // A phone: the touch screen is the pointer, and the HUD builds its stick.
+            if (Environment.GetEnvironmentVariable("ALBEFEN_TOUCH") == "1") { Application.isMobilePlatform = true; InputFeed.ConnectTouchscreen(true); }
             Boot();
             Console.Write(Screen());
             string line;

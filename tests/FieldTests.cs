@@ -48,6 +48,20 @@ namespace Albefen.Tests
         }
 
         [Fact]
+        public void OnAPhoneTheStickWalksOnceItIsSwitchedOn()
+        {
+            Play.Boot(touch: true);
+            JobTests.NewJourney();
+            Assert.DoesNotContain("▶", Start.Screen());
+            Assert.Contains("> Levetta · Ativa", Do("esc", "click Upsiun", "click Levetta"));
+            Do("esc", "esc");
+            // The ring's centre is at (132, 182) on the 1280×720 screen: pushed to the rim it runs.
+            Assert.Contains("cell (7, 5)", Do("press 232 182 0.5"));
+            Assert.Contains("cell (7, 6)", Do("press 132 122 0.2"));
+            NoFaults();
+        }
+
+        [Fact]
         public void DoorsResidentsTheMuseumStoriesRestAndSigns()
         {
             Play.Boot();

@@ -12,14 +12,17 @@ namespace Albefen.Tests
     {
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
-        public static ValleyGame Boot(string remoteConfig = null, bool keepHome = false)
+        public static ValleyGame Boot(string remoteConfig = null, bool keepHome = false, bool touch = false)
         {
             if (!keepHome) Services.FreshHome(remoteConfig);
             PlayerPrefs.Reload();
             ValleyText.SetItalian(false);
             AuthenticationService.Instance.SignOut();
-            // Devices outlive a boot: no pad, and no pointer left resting over where a button will be.
+            // Devices outlive a boot: no pad, a touch screen only on a phone (as ALBEFEN_TOUCH makes the start),
+            // and no pointer left resting over where a button will be.
             InputFeed.ConnectGamepad(false);
+            Application.isMobilePlatform = touch;
+            InputFeed.ConnectTouchscreen(touch);
             InputFeed.PointerMove(new Vector2(-1, -1));
             return Start.Boot();
         }
