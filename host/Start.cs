@@ -117,8 +117,11 @@ namespace Albefen.Host
                 case "wait": Frames((int)(Seconds(1) / Frame)); break;
                 case "key": InputFeed.Tap(Enum.Parse<Key>(words[1], true)); Frames(1); break;
                 case "hold":
-                    var held = Keys.TryGetValue(words[1], out var k) ? k : Enum.Parse<Key>(words[1], true);
-                    InputFeed.Press(held); Frames((int)(Seconds(2) / Frame)); InputFeed.Release(held);
+                    // Keys joined by '+' are held together, e.g. LeftShift+right.
+                    var held = words[1].Split('+').Select(name => Keys.TryGetValue(name, out var k) ? k : Enum.Parse<Key>(name, true)).ToArray();
+                    foreach (var k in held) InputFeed.Press(k);
+                    Frames((int)(Seconds(2) / Frame));
+                    foreach (var k in held) InputFeed.Release(k);
                     break;
                 case "tap": InputFeed.PointerTap(new Vector2(Number(1, 0), Number(2, 0))); Frames(1); break;
                 case "press":

@@ -30,12 +30,18 @@ namespace Albefen.Tests
             return Start.Screen();
         }
 
-        /// <summary>Knocks the foe down to 1 HP and strikes it with the first move.</summary>
+        /// <summary>Knocks the foe down to 1 HP and strikes it with the first move until it falls.</summary>
         internal static string WinOne()
         {
-            Fight.Enemy.hp = 1;
-            Do("click Ataca", "ok");
-            return Await("a l'è stanca.");
+            var (foe, lead, screen) = (Fight.Enemy, Play.Get<Creature>("active"), "");
+            // A strike that misses leaves the foe standing, so it is tried again, the lead kept on its feet.
+            for (var i = 0; i < 5 && (i == 0 || foe.hp > 0); i++)
+            {
+                (foe.hp, lead.hp) = (1, lead.Stat(Data.Species(lead.id), 0));
+                Do("click Ataca", "ok");
+                screen = Await("a l'è stanca.", "Cosa 't fas?");
+            }
+            return screen;
         }
 
         /// <summary>A new journey with a level-5 Castagnin (and any others), standing in zone 1.</summary>
@@ -59,7 +65,8 @@ namespace Albefen.Tests
             Assert.Contains("Scapa", first);
             var castagnin = Play.Progress.party[0];
             castagnin.hp = 20;
-            Fight.Enemy.level = 1;   // a feeble foe, so the lead stands through the bag turns
+            Fight.Enemy.level = 1;   // a feeble foe that only whistles, so the lead stands through the bag turns
+            Fight.Enemy.moves = new[] { "Sübi d'Alarm" };
             Fight.TryAfflict(castagnin, new Move { status = ValleyBattle.Poison, chance = 100 });
             Assert.Contains("VELEN", Do("click Bursa", "click Testun"));
             Await("Cosa 't fas?");
@@ -132,6 +139,7 @@ namespace Albefen.Tests
             lines = string.Join("\n", Enumerable.Range(0, 6).Select(_ => Do("ok", "wait 1")));
             Assert.Contains("T'has arsevü la Medaja du Parch!", lines);
             Assert.Contains("U Pas du Pis", lines);
+            Assert.Contains("1 medaja", (string)Play.Call("SlotLine", 1));
             Assert.Empty(EngineLoop.Exceptions);
         }
 
@@ -226,14 +234,13 @@ namespace Albefen.Tests
             Play.Call("Grow", grinot, int.MaxValue / 2, log, lessons, true);
             Assert.Equal((100, Creature.Experience(100)), (grinot.level, grinot.xp));
 
-            // Castagnin becomes Castagnas at level 6; with four moves known, the new one waits for Teach.
+            // The starter becomes Castagnas at level 6 and learns its fourth move; at 9 the fifth waits for Teach.
             var castagnin = Creature.Create(Data, "CASTAGNIN", 5);
-            castagnin.moves = new[] { "Culp 'd Cua", "Mors du Bosch", "Curassa 'd Riss", "Rutulà" };
-            Play.Call("Grow", castagnin, Creature.Experience(6) - Creature.Experience(5), log, lessons, true);
-            Assert.Equal(("CASTAGNAS", 6), (castagnin.id, castagnin.level));
+            Play.Call("Grow", castagnin, Creature.Experience(9) - Creature.Experience(5), log, lessons, true);
+            Assert.Equal(("CASTAGNAS", 9), (castagnin.id, castagnin.level));
             Assert.Contains("CASTAGNAS", Play.Progress.caught);
             Assert.Contains((castagnin, "CASTAGNIN", "CASTAGNAS"), Play.Get<List<(Creature, string, string)>>("evolutions"));
-            Assert.Equal((castagnin, Data.Move("Riss ch'a Punzu")), lessons.Single());
+            Assert.Equal((castagnin, Data.Move("Rutulà")), lessons.Single());
         }
 
         [Fact]

@@ -51,6 +51,10 @@ namespace Albefen.Tests
                 Assert.Contains("Quadernet", Play.Do("esc"));
                 Assert.StartsWith("[Field]", Play.Do("esc"));
             }
+            // A chapter shows its own picture, credited under it, then the field again.
+            Entry(5);
+            Assert.Contains("Foto: Ciüsa Pesio ·", Play.Do("ok"));
+            Assert.StartsWith("[Field]", Play.Do("ok", "ok"));
             // Squadra shows the party; a member's page and back with its Turna.
             Assert.Contains("> Castagnin · Liv. 5", Entry(0));
             Assert.Contains("Mosse", Play.Do("ok"));

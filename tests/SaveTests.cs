@@ -94,7 +94,7 @@ namespace Albefen.Tests
             File.Delete(Environment.GetEnvironmentVariable("ALBEFEN_REMOTE_CONFIG"));
             File.Delete(Path.Combine(home, "prefs.json"));
             Play.Boot(keepHome: true);
-            Assert.Contains("> Cuntinüa", Play.Do("wait 1", "down", "ok", "esc"));
+            Assert.Contains("> Cuntinüa", Play.Do("wait 1"));   // on the first title
             Assert.Contains("cell (5, 5)", Play.Do("ok"));
             NoFaults();
         }

@@ -517,7 +517,7 @@ namespace Albefen
 			}
 			Zone area = data.zones[saved.zone];
 			// Medals are the defeated gym leaders whose flag is in the save.
-			int medals = GymLeaders().Count(gym => saved.flags.Contains("defeat_" + gym.Item2.id));
+			int medals = GymLeaders().Count(gym => saved.flags.Contains(gym.Item2.id));
 			var row = new List<string> { head, area.shortName ?? area.name, medals + (medals == 1 ? " medaja" : " medaje") };
 			Creature lead = saved.party?.FirstOrDefault();
 			if (lead != null && data.Species(lead.id) != null)

@@ -174,6 +174,8 @@ public sealed partial class ValleyGame : MonoBehaviour
 		SetHome();
 		LoadZone(0, new Vector2Int(progress.healX, progress.healY));
 		mode = Mode.Title;
+		// The cloud is asked before the choices are built, so a slot it has already restored is offered.
+		CheckCloud();
 		slot = LastSlot;
 		var buttons = new List<(string label, Action action)> {
 			("Növ viagi", NewJourney), ("Upsiun", () => Options(Title))
@@ -183,7 +185,6 @@ public sealed partial class ValleyGame : MonoBehaviour
 		if (AnySlotUsed) buttons.Insert(0, ("Partìe", SlotsMenu));
 		if (SlotUsed(slot)) buttons.Insert(0, ("Cuntinüa", Continue));
 		music.Play("title");
-		CheckCloud();
 		hud.ShowVeduta("title", Hour, System.DateTime.Now.Month, WeatherFor(zone.id, Hour), true);
 		hud.Splash("CEREAMON", "Le legende du Pesio", "Da la Tur Sivica fina a la surgent du Pesio.", buttons.ToArray());
 		UpdateHud();

@@ -186,6 +186,8 @@ namespace Albefen
 			if (cloud == null || local != null && local.savedAt >= cloud.savedAt) yield break;
 			PlayerPrefs.SetString(SlotSaveKey(n), task.Result);
 			PlayerPrefs.Save();
+			// The title on screen is drawn again, so it offers the restored slot.
+			if (mode == Mode.Title && hud.Splashing) Title();
 		}
 	}
 }
