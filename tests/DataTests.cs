@@ -37,6 +37,9 @@ namespace Albefen.Tests
                 Assert.Contains(building.plan, row => row.Contains('D'));
                 Assert.All(building.residents ?? new string[0], id => Assert.Contains(data.zones[building.zone].entities, e => e.id == id));
             }
+            // The league that Medals counts: lega-1 to lega-4 stand inside a league building.
+            var league = Play.Get<Building[][]>("buildings").SelectMany(zone => zone).Where(building => building.kind == "league").SelectMany(building => building.residents).ToArray();
+            Assert.All(Enumerable.Range(1, 4), i => Assert.Contains("lega-" + i, league));
             Play.Call("WorldMap", (System.Action)(() => { }));
             Assert.Equal(data.zones.Length, Play.Get<AtlasGeography>("atlasGeography").anchors.Select(anchor => anchor.zone).Distinct().Count());
         }
