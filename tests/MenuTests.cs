@@ -55,9 +55,10 @@ namespace Albefen.Tests
             Entry(5);
             Assert.Contains("Foto: Ciüsa Pesio ·", Play.Do("ok"));
             Assert.StartsWith("[Field]", Play.Do("ok", "ok"));
-            // Squadra shows the party; a member's page and back with its Turna.
+            // Squadra shows the party; a member's page fills a slot freed by a repeated move, and back with its Turna.
+            Play.Progress.party[0].moves = new[] { "Culp 'd Cua", "Culp 'd Cua", "Mors du Bosch" };
             Assert.Contains("> Castagnin · Liv. 5", Entry(0));
-            Assert.Contains("Mosse", Play.Do("ok"));
+            Assert.Contains("· Curassa 'd Riss", Play.Do("ok"));
             Assert.Contains("Squadra", Play.Do("click Turna"));
             Assert.Contains("Quadernet", Play.Do("click Turna"));
             // The almanac's tabs filter its tiles: "Ciapà" keeps only the caught starter.
@@ -68,8 +69,9 @@ namespace Albefen.Tests
             Assert.Contains("Castagnin", almanac);
             Assert.DoesNotContain("  02\n", almanac);
             Assert.Contains("Quadernet", Play.Do("click Turna"));
-            // The atlas: its list, then the zone's own map, and back to the menu.
+            // The atlas, its anchors out of zone order: its list, then the zone's own map, and back to the menu.
             Play.Do("esc");
+            System.Array.Reverse(Play.Get<AtlasGeography>("atlasGeography").anchors);
             Assert.Contains("Ciüsa Pesio / 44.", Entry(2));
             Assert.Contains("> Carta dla valada", Play.Do("ok", "ok"));
             Assert.Contains("Quadernet", Play.Do("esc"));

@@ -1,6 +1,8 @@
 // Saves, slots, options and the cloud sync, played from the title with typed input (jobs 2, 3 and 12).
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -69,6 +71,17 @@ namespace Albefen.Tests
             Assert.Equal("it", PlayerPrefs.GetString("Albefen.Lang"));
             Assert.Equal(0.75f, PlayerPrefs.GetFloat("Albefen.Sound"));
             Assert.Equal(2, PlayerPrefs.GetInt("Albefen.TextSpeed"));
+
+            // Music at 0 fades out a playing clip (the game ships none, so one is handed to the player's cache).
+            var music = Play.Get<ValleyMusic>("music");
+            AudioSource Source(string name) => (AudioSource)typeof(ValleyMusic).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(music);
+            ((Dictionary<string, AudioClip>)typeof(ValleyMusic).GetField("clips", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(music))["title"] = AudioClip.Create("title", 44100, 1, 44100, false);
+            music.Play("title");
+            Play.Do("wait 1");
+            Assert.Equal(0.45f * 0.75f, Source("playing").volume);
+            Play.Do("down", "ok", "down", "ok", "ok", "ok", "wait 1");
+            Assert.Equal(0f, ValleyMusic.Level);
+            Assert.Equal(0f, Source("playing").volume);
             NoFaults();
         }
 

@@ -359,8 +359,8 @@ namespace Albefen
             // Learnable moves at or below the level come in species order. After known ones are
             // removed, the front is skipped so the last-listed fill the gap: five learnable moves,
             // an empty list and four slots skip one and take the last four.
-            var older = possible.Where(move => move.level <= this.level && data.Move(move.id) != null).Select(move => move.id).ToArray();
-            known.AddRange(older.Except(known).Skip(Math.Max(0, older.Length - (need - known.Count))));
+            var older = possible.Where(move => move.level <= this.level && data.Move(move.id) != null).Select(move => move.id).Except(known).ToArray();
+            known.AddRange(older.Skip(Math.Max(0, older.Length - (need - known.Count))));
             // The array is only replaced when its content changed.
             if (this.moves == null || !known.SequenceEqual(this.moves)) this.moves = known.ToArray();
         }

@@ -24,9 +24,9 @@ namespace Albefen
         private void LayoutAtlasLabels()
         {
             atlasLabelSize = atlasPlot.rect.size;
-            // Copies the positions into a separate array, so the pin and anchor arrays hold the
-            // same values but are different arrays.
-            Vector2[] pins = atlasPositions.Select(position => position).ToArray();
+            // Scales the positions by the plot size, so the anchors stay in 0..1 plot units and
+            // the pins are in the pixels the label widths and the plot edge are measured in.
+            Vector2[] pins = atlasPositions.Select(position => Vector2.Scale(position, atlasLabelSize)).ToArray();
             // Reserves three corner areas before any label is placed: 42x28 at the top left, 86x24
             // at the bottom right, and a bottom-left strip whose width is plot width * 5 /
             // atlasData.widthKm + 12.

@@ -436,12 +436,12 @@ namespace Albefen
         /// <summary>
         /// Each pin is a square on the zone's position, 10 pixels wide for the current zone, 6 for
         /// a passage and 8 otherwise. Passages are turned 45° into diamonds, even when they are the
-        /// current zone. Anchors are read here by zone index.
+        /// current zone. Anchors are found here by their zone number.
         /// </summary>
         void PlaceAtlasPin(int id)
         {
             Vector2 position = atlasPositions[id]; Image pin = atlasPins[id];
-            bool passage = atlasData.anchors[id].passage;
+            bool passage = Array.Find(atlasData.anchors, anchor => anchor.zone == id)?.passage == true;
             float size = id == atlasCurrent ? 5 : passage ? 3 : 4;
             Attach(pin.rectTransform, position, position,
                 -Vector2.one * size, Vector2.one * size);
@@ -454,7 +454,7 @@ namespace Albefen
         /// and other places get their own colours.
         /// </summary>
         Color AtlasPinColor(int id) => id == atlasCurrent ? AtlasRed : id == atlasLocked ? Shade
-            : atlasData.anchors[id].passage ? AtlasPassage : AtlasGreen;
+            : Array.Find(atlasData.anchors, anchor => anchor.zone == id)?.passage == true ? AtlasPassage : AtlasGreen;
 
         /// <summary>
         /// position is in normalised plot coordinates, and differences are scaled by the plot size
@@ -558,7 +558,7 @@ namespace Albefen
             atlasChosen.transform.SetAsLastSibling();
             atlasLabels[atlasSelected].transform.SetAsLastSibling();
             LayoutAtlasLabels();
-            AtlasAnchor place = atlasData.anchors[atlasSelected];
+            AtlasAnchor place = Array.Find(atlasData.anchors, anchor => anchor.zone == atlasSelected) ?? new AtlasAnchor();
             atlasTitle.text = atlasZones[atlasSelected].shortName ?? atlasZones[atlasSelected].name;
             // Coordinates use the invariant culture with five decimals, so the separator is a dot
             // whatever the device's locale.

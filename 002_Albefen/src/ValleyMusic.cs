@@ -19,7 +19,7 @@ namespace Albefen
         private const string Folder = "ValPesio/Music/";
         /// <summary>
         /// Seconds a fade from silence to full volume takes: Update moves each volume by
-        /// Volume/Fade per second.
+        /// Volume/Fade per second, or at Level 1's pace when Level is zero.
         /// </summary>
         private const float Fade = 0.8f;
 
@@ -127,8 +127,8 @@ namespace Albefen
             }
 
             // With Level 1 at 60 fps, the step is about 0.0167 × 0.45 / 0.8 ≈ 0.0094, so a fade
-            // takes about 48 frames.
-            var step = Time.unscaledDeltaTime * Volume / Fade;
+            // takes about 48 frames. A muted soundtrack fades out at Level 1's pace.
+            var step = Time.unscaledDeltaTime * (Level > 0f ? Volume : 0.45f) / Fade;
             playing.volume = Mathf.MoveTowards(playing.volume, Volume, step);
             fading.volume = Mathf.MoveTowards(fading.volume, 0f, step);
             // A faded source is looping, so without Stop it would keep playing silently.
