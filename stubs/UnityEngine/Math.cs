@@ -443,6 +443,5 @@ namespace UnityEngine
                 return new Vector2((float)(r * Math.Cos(a)), (float)(r * Math.Sin(a)));
             }
         }
-        public static Vector2 onUnitCircle { get { double a = rng.NextDouble() * Math.PI * 2; return new Vector2((float)Math.Cos(a), (float)Math.Sin(a)); } }
     }
 }
