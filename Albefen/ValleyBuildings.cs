@@ -15,9 +15,8 @@ namespace Albefen
 {
     public static class ValleyLocation
     {
-        /// <summary>The home zone: Ciüsa Pesio, zone 0, where a journey starts and mum lives.</summary>
-        // The zone whose buildings open onto the outdoor map itself, with no room of their own; every
-        // building of this valley has its room, so no zone is one.
+        /// <summary>The home zone, whose buildings open onto the outdoor map itself with no room of their
+        /// own; every building of this valley has its room, so no zone is one.</summary>
         public const int HomeZone = -1;
     }
 
