@@ -395,7 +395,7 @@ public sealed partial class ValleyGame : MonoBehaviour
     private IEnumerator Upload()
     {
         uploading = true;
-        yield return new WaitForSecondsRealtime(8f);
+        yield return new WaitForSecondsRealtime(UploadDelay);
         var batch = new Dictionary<int, string>(pendingUploads);
         pendingUploads.Clear();
         foreach (var entry in batch)
@@ -416,7 +416,7 @@ public sealed partial class ValleyGame : MonoBehaviour
     {
         if (cloudChecked) return;
         cloudChecked = true;
-        for (int slot = 1; slot <= 3; slot++) StartCoroutine(DownloadSlot(slot));
+        for (int slot = 1; slot <= SlotCount; slot++) StartCoroutine(DownloadSlot(slot));
     }
 
     /// <summary>
@@ -750,14 +750,14 @@ public sealed partial class ValleyGame : MonoBehaviour
         UpdateHud();
         hud.Show(trainer.tr.name, trainer.tr.after + "\n\nArvincita? La mia squadra a l'è chersüa da l'ültima vira!", new (string, System.Action)[]
         {
-            ("Arvincita", (System.Action)delegate
+            ("Arvincita", delegate
             {
                 rematch = true;
                 // Rematch levels are 22 higher, capped at 60: level 30 becomes 52, and level 45
                 // becomes 60. rematch is set before the battle starts.
                 StartBattle(trainer, trainer.tr.team.Select(member => Creature.Create(data, member.id, Mathf.Min(60, member.level + 22))).ToArray());
             }),
-            ("Turna", (System.Action)Field)
+            ("Turna", Field)
         });
     }
 

@@ -137,7 +137,7 @@ namespace Albefen
             if (progress.party.Count == 0) { Dialogue("La Ciüsa", new[] { "U Prufesur at speta al müseu, suta la Tur Sivica en piassa Cavour!" }); return; }
             // Exit id 5 stays locked until the "elsa" flag is remembered. WorldMap marks the same
             // zone 5 as locked under the same condition.
-            if (exit.id == 5 && !Has("elsa")) { Dialogue("Sentè du Pis", new[] { "Parla prima cun la guardia-parch Elsa." }); return; }
+            if (exit.id == PisZone && !Has("elsa")) { Dialogue("Sentè du Pis", new[] { "Parla prima cun la guardia-parch Elsa." }); return; }
             var from = zone.id;
             {
                 // The arrival point is the first exit in the destination zone whose Crossing
@@ -423,7 +423,7 @@ namespace Albefen
                 return;
             }
             // Zone 5 is marked locked until the "elsa" flag is set, and -1 marks no locked zone.
-            hud.ShowAtlas(atlasGeography, atlasRelief, data.zones, zone.id, Has("elsa") ? -1 : 5, GoalZone(), () => LocalMap(close), close);
+            hud.ShowAtlas(atlasGeography, atlasRelief, data.zones, zone.id, Has("elsa") ? -1 : PisZone, GoalZone(), () => LocalMap(close), close);
         }
 
         private void LocalMap(Action close)

@@ -269,8 +269,7 @@ namespace Albefen
 			float music = PlayerPrefs.GetFloat(MusicKey, 1f);
 			float sounds = PlayerPrefs.GetFloat(SoundKey, 1f);
 			int speed = Mathf.Clamp(PlayerPrefs.GetInt(SpeedKey, 1), 0, Speeds.Length - 1);
-			var rows = new List<(string, Action)>();
-			var items = rows;
+			var items = new List<(string, Action)>();
 			items.Add(("Lenga · " + (ValleyText.Italian ? "Italian" : "Piemunteis"), () =>
 			{
 				ValleyText.SetItalian(!ValleyText.Italian);
@@ -312,7 +311,7 @@ namespace Albefen
 			items.Add(("Turna", () => { PlayerPrefs.Save(); back(); }));
 			hud.Show("Upsiun", hud.HasTouch
 				? "Tuca na riga per cambiela.\nSensa levetta: tuca andua andè, o ten u dì giü per caminè vers cul post."
-				: "Tuca na riga per cambiela.", rows.ToArray());
+				: "Tuca na riga per cambiela.", items.ToArray());
 			hud.Focus(focus);
 		}
 
@@ -463,7 +462,7 @@ namespace Albefen
 		/// Only the key's presence counts, so a slot holding unreadable text is still used.
 		/// </summary>
 		private static bool SlotUsed(int n) => PlayerPrefs.HasKey(SlotSaveKey(n));
-		private static bool AnySlotUsed => Enumerable.Range(1, 3).Any(SlotUsed);
+		private static bool AnySlotUsed => Enumerable.Range(1, SlotCount).Any(SlotUsed);
 		private string CurrentSaveKey => SlotSaveKey(slot);
 		private static int LastSlot
 		{
@@ -471,7 +470,7 @@ namespace Albefen
 			{
 				int n = PlayerPrefs.GetInt(LastSlotKey, 1);
 				// A stored slot outside 1 to 3 falls back to slot 1.
-				return n < 1 || n > 3 ? 1 : n;
+				return n < 1 || n > SlotCount ? 1 : n;
 			}
 		}
 
@@ -533,7 +532,7 @@ namespace Albefen
 			return string.Join(" · ", row);
 		}
 
-		private string SlotsText() => string.Join("\n", Enumerable.Range(1, 3).Select(SlotLine));
+		private string SlotsText() => string.Join("\n", Enumerable.Range(1, SlotCount).Select(SlotLine));
 
 		/// <summary>
 		/// Calls the other SlotsMenu with a default prompt.
@@ -543,7 +542,7 @@ namespace Albefen
 		// The three save slots, each opening its own actions.
 		private void SlotsMenu(string why)
 		{
-			var chosen = Enumerable.Range(1, 3).Select(n => new ValleyChoice("Partìa " + n, () => SlotActions(n))).ToList();
+			var chosen = Enumerable.Range(1, SlotCount).Select(n => new ValleyChoice("Partìa " + n, () => SlotActions(n))).ToList();
 			chosen.Add(new ValleyChoice("Turna", Title));
 			hud.ShowChoices("Partìe", why + "\n\n" + SlotsText(), null, chosen.ToArray());
 		}
@@ -585,7 +584,7 @@ namespace Albefen
 		private void NewJourneySlot()
 		{
 			// Slots start at 1, so FirstOrDefault's 0 means every slot is full.
-			int free = Enumerable.Range(1, 3).FirstOrDefault(n => !SlotUsed(n));
+			int free = Enumerable.Range(1, SlotCount).FirstOrDefault(n => !SlotUsed(n));
 			if (free == 0)
 			{
 				SlotsMenu("Tüte le partìe a sun piene: sern cula da rimpiassè.");
@@ -611,7 +610,7 @@ namespace Albefen
 		{
 			// The slot being played is left out; an empty slot saves at once, a used one asks
 			// first.
-			var choices = Enumerable.Range(1, 3)
+			var choices = Enumerable.Range(1, SlotCount)
 				.Where(n => n != slot)
 				.Select<int, ValleyChoice>(n => new ValleyChoice("Partìa " + n, () =>
 				{

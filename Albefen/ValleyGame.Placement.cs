@@ -22,7 +22,7 @@ namespace Albefen {
         readonly Dictionary<int, string> pendingUploads = new();
         readonly Dictionary<Texture2D, Texture2D> shinyAtlases = new();
         readonly Dictionary<string, Sprite> shinyArt = new();
-        float stepDuration = 0.12f;
+        float stepDuration = WalkStep;
         readonly Dictionary<string, Sprite> landmarkSprites = new();
         int slot = 1;
         readonly Queue<Vector2Int> route = new();
@@ -77,7 +77,7 @@ namespace Albefen {
         /// <summary>Finds the nearest tile the walker can still step on.</summary>
         Vector2Int NearestWalkable(Vector2Int origin) {
             Vector2Int best = Vector2Int.zero;
-            int found = int.MaxValue;
+            int bestDistance = int.MaxValue;
             // Scans every tile, so this costs width × height Walkable calls. The strict < keeps
             // the first tile found on ties: from origin (3,3), both (3,2) and (2,3) are at
             // distance 1, and (3,2) wins because row 2 is scanned first. With no walkable tile the
@@ -86,7 +86,7 @@ namespace Albefen {
                 for (int x = 0; x < zone.width; x++) {
                     var p = new Vector2Int(x, y);
                     int d = (p - origin).sqrMagnitude;
-                    if (d < found && Walkable(p)) { best = p; found = d; }
+                    if (d < bestDistance && Walkable(p)) { best = p; bestDistance = d; }
                 }
             return best;
         }
