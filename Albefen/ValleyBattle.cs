@@ -243,9 +243,9 @@ namespace Albefen
             var critical = UnityEngine.Random.value < CriticalChance;
             // Base damage × a 0.85–1 roll × 1.5 on a critical, floored, at least 1 and capped at
             // current HP, so HP stays at or above 0.
-            var power = Mathf.Min(defender.hp, Mathf.Max(1, Mathf.FloorToInt(this.BaseDamage(attacker, defender, move) * UnityEngine.Random.Range(0.85f, 1f) * (critical ? 1.5f : 1f))));
-            defender.hp -= power;
-            return speciesD.name + " −" + power + " PV" + (critical ? " · Culp critich!" : "") + (effect > 1 ? " · Bin fait!" : effect < 1 ? " · Poch efet." : "");
+            var damage = Mathf.Min(defender.hp, Mathf.Max(1, Mathf.FloorToInt(this.BaseDamage(attacker, defender, move) * UnityEngine.Random.Range(0.85f, 1f) * (critical ? 1.5f : 1f))));
+            defender.hp -= damage;
+            return speciesD.name + " −" + damage + " PV" + (critical ? " · Culp critich!" : "") + (effect > 1 ? " · Bin fait!" : effect < 1 ? " · Poch efet." : "");
         }
 
         /// <summary>
@@ -288,10 +288,10 @@ namespace Albefen
             var ceiling = creature.Stat(this.data.Species(creature.id), 0);
             // Burn takes max/12 and poison max/10, at least 1 and capped at current HP, so a max
             // of 60 loses 5 or 6.
-            var power = Mathf.Min(creature.hp, Mathf.Max(1, kind == Burn ? ceiling / 12 : ceiling / 10));
-            creature.hp -= power;
-            message = this.data.Species(creature.id).name + (kind == Burn ? " a sent la brüsadüra" : " a sent u velen") + " · −" + power + " PV";
-            return power;
+            var damage = Mathf.Min(creature.hp, Mathf.Max(1, kind == Burn ? ceiling / 12 : ceiling / 10));
+            creature.hp -= damage;
+            message = this.data.Species(creature.id).name + (kind == Burn ? " a sent la brüsadüra" : " a sent u velen") + " · −" + damage + " PV";
+            return damage;
         }
     }
 }

@@ -53,11 +53,11 @@ namespace Albefen
                     // A side joined to a neighbour runs to the tile edge, so a row of tables reads
                     // as one surface. With neither side joined the top spans 1 to 15, which is 14
                     // pixels wide.
-                    int talkLeft = joinedLeft ? 0 : 1;
-                    int talkRight = joinedRight ? RoomTile : 15;
-                    Part(talkLeft, 5, talkRight - talkLeft, 9, "#332b30");
-                    Part(talkLeft, 3, talkRight - talkLeft, 8, "#8b5b3e");
-                    Part(talkLeft, 3, talkRight - talkLeft, 1, "#d1a26d");
+                    int tableLeft = joinedLeft ? 0 : 1;
+                    int tableRight = joinedRight ? RoomTile : 15;
+                    Part(tableLeft, 5, tableRight - tableLeft, 9, "#332b30");
+                    Part(tableLeft, 3, tableRight - tableLeft, 8, "#8b5b3e");
+                    Part(tableLeft, 3, tableRight - tableLeft, 1, "#d1a26d");
                     // The fabric strip is inset to 3..13 at any unjoined end, giving 10 pixels
                     // with neither side joined; a joined end runs flush like the top.
                     Part(joinedLeft ? 0 : 3, 5, (joinedRight ? RoomTile : 13) - (joinedLeft ? 0 : 3), 4, fabric);
@@ -659,7 +659,7 @@ namespace Albefen
             }
             texture.SetPixels32(pixels);
             texture.Apply();
-            return Sprite.Create(texture, new Rect(0, 0, width, height), pivot, 16);
+            return Sprite.Create(texture, new Rect(0, 0, width, height), pivot, RoomTile);
         }
 
         /// <summary>

@@ -259,7 +259,7 @@ namespace Albefen
                 // Snaps exactly onto the cell, because the loop ends before t reaches 0.16.
                 actor.transform.position = World(here);
             }
-            if (actor != null && !string.IsNullOrEmpty(trainer.pal) && art.TryGetValue(trainer.pal + "_" + facing, out var walking)) actor.sprite = walking;
+            if (actor != null && !string.IsNullOrEmpty(trainer.pal) && art.TryGetValue(trainer.pal + "_" + facing, out var standing)) actor.sprite = standing;
             // The player faces back along the trainer's path, toward the trainer.
             direction = -step;
             yield return new WaitForSecondsRealtime(WalkStep);
@@ -285,14 +285,14 @@ namespace Albefen
                 "..####..",
             };
             // Point filtering keeps the pixels hard-edged when scaled up.
-            var size = new Texture2D(8, rows.Length) { filterMode = FilterMode.Point };
+            var texture = new Texture2D(8, rows.Length) { filterMode = FilterMode.Point };
             for (var row = 0; row < rows.Length; row++)
                 for (var column = 0; column < 8; column++)
                 {
                     // Texture row 0 is the bottom row, so the strings are read in reverse and the
                     // first string ends up on top.
                     var pixel = rows[rows.Length - 1 - row][column];
-                    size.SetPixel(column, row, pixel switch
+                    texture.SetPixel(column, row, pixel switch
                     {
                         '#' => new Color32(27, 31, 42, 255),
                         'w' => new Color32(248, 245, 234, 255),
@@ -300,10 +300,10 @@ namespace Albefen
                         _ => new Color32(0, 0, 0, 0)
                     });
                 }
-            size.Apply();
+            texture.Apply();
             // The pivot is bottom-centre at 16 pixels per unit, so the 8-pixel-wide sprite is half
             // a unit wide and rises from the trainer's position.
-            return Sprite.Create(size, new Rect(0, 0, 8, rows.Length), new Vector2(0.5f, 0f), 16f);
+            return Sprite.Create(texture, new Rect(0, 0, 8, rows.Length), new Vector2(0.5f, 0f), 16f);
         }
 
         /// <summary>

@@ -297,40 +297,40 @@ namespace Albefen
                         sceneryFootprints[tall.zone].Add(cell.Cell);
             }
 
-            foreach (Building[] building in buildings)
-                foreach (Building read in building)
+            foreach (Building[] zoneBuildings in buildings)
+                foreach (Building building in zoneBuildings)
                 {
                     // Buildings with the newer facade are drawn as one painted exterior, and their
                     // whole footprint is blocked. Example: y 10, depth 3, Left 4 and span 5 block
                     // rows 8 to 10 in columns 4 to 8.
-                    if (read.HasNewFacade)
+                    if (building.HasNewFacade)
                     {
-                        PlaceScenery(read.zone, read.name,
-                            PaintExterior(read), read.Left, read.y);
+                        PlaceScenery(building.zone, building.name,
+                            PaintExterior(building), building.Left, building.y);
                         // The whole footprint is blocked.
-                        for (int line = read.y - read.depth + 1; line <= read.y; line++)
-                            for (int x = read.Left; x < read.Left + read.span; x++)
-                                sceneryFootprints[read.zone].Add(new Vector2Int(x, line));
+                        for (int line = building.y - building.depth + 1; line <= building.y; line++)
+                            for (int x = building.Left; x < building.Left + building.span; x++)
+                                sceneryFootprints[building.zone].Add(new Vector2Int(x, line));
                         continue;
                     }
                     // Other buildings get only an entrance panel, looked up by facade type and
                     // accent together with a painter for that pair.
-                    string accent = BuildingAccent(read);
-                    string type = read.facade;
+                    string accent = BuildingAccent(building);
+                    string type = building.facade;
                     Sprite panel = LandmarkSprite(
                         "entrance/" + type + "/" + accent,
                         () => PaintFacadeEntry(type, accent));
                     // Starts at the door's own row and rises to the deepest row of any tall sprite
                     // covering the door cell, so the panel sorts in front of that scenery.
-                    int rows = read.y;
+                    int deepestRow = building.y;
                     foreach (TallSprite tall in layout.sprites ?? System.Array.Empty<TallSprite>())
-                        if (tall.zone == read.zone && tall.Covers(read.Cell))
-                            rows = Mathf.Max(rows, tall.y);
-                    // The extra order is 2 × (rows - y) + 1. Example: a door on row 6 under
+                        if (tall.zone == building.zone && tall.Covers(building.Cell))
+                            deepestRow = Mathf.Max(deepestRow, tall.y);
+                    // The extra order is 2 × (deepestRow - y) + 1. Example: a door on row 6 under
                     // scenery on row 9 gives 22 - 16 + 1 = 7, so the panel sorts at 23, one above
                     // the scenery's 22; with no cover it sits one above its own row.
-                    PlaceScenery(read.zone, read.name, panel, read.x, read.y,
-                        DepthOrder(rows) - DepthOrder(read.y) + 1);
+                    PlaceScenery(building.zone, building.name, panel, building.x, building.y,
+                        DepthOrder(deepestRow) - DepthOrder(building.y) + 1);
                 }
         }
 
@@ -631,16 +631,16 @@ namespace Albefen
             Resident resident = battle.Resident;
             // A fight already won once (a retry or a legend) gives no
             // experience again.
-            bool carsenioRematch = resident?.id == CarsenioEncounter;
+            bool carsenioFight = resident?.id == CarsenioEncounter;
             // Retry-on-defeat fights and the Carsenio fight use a "defeated/" key, legends use
             // their own id, and ordinary fights get no key at all.
-            string repeatKey = (resident?.retryOnDefeat ?? false) || carsenioRematch
+            string repeatKey = (resident?.retryOnDefeat ?? false) || carsenioFight
                 ? "defeated/" + resident?.id
                 : !string.IsNullOrEmpty(resident?.legend) ? resident.id : null;
             // A repeat win earns no experience. Carsenio also counts as a repeat once its
             // encounter flag is set.
             bool repeat = repeatKey != null &&
-                (Has(repeatKey) || (carsenioRematch && Has(CarsenioEncounter)));
+                (Has(repeatKey) || (carsenioFight && Has(CarsenioEncounter)));
             Queue<(Creature, Move)> lessons = repeat
                 ? new Queue<(Creature, Move)>() : AwardExperience(log);
             if (battle.IsFinalOpponent)
@@ -798,13 +798,13 @@ namespace Albefen
                 creature.hp += MaxHp(creature) - oldHp;
 
             // Holds the new-level label for the log, or null when no level was gained.
-            string found = creature.level > fromLevel ? "Liv. " + creature.level : null;
-            if (found != null)
+            string levelLabel = creature.level > fromLevel ? "Liv. " + creature.level : null;
+            if (levelLabel != null)
                 Sfx("level", 0.7f);
             if (lead)
-                log.Add($"+{reward} esperiensa" + (found != null ? " · " + found : ""));
-            else if (found != null)
-                log.Add($"{data.Species(creature.id).name} · {found}");
+                log.Add($"+{reward} esperiensa" + (levelLabel != null ? " · " + levelLabel : ""));
+            else if (levelLabel != null)
+                log.Add($"{data.Species(creature.id).name} · {levelLabel}");
 
             Species current = data.Species(creature.id);
             // Moves are checked for levels above the old level up to the new one.
@@ -856,7 +856,7 @@ namespace Albefen
                     continue;
                 // Below four moves a move is added directly and logged; a full set queues it for
                 // Teach.
-                if (creature.moves.Length < 4)
+                if (creature.moves.Length < Creature.MaxMoves)
                 {
                     creature.moves = creature.moves.Append(move.id).ToArray();
                     log.Add($"{species.name} a amprend {move.id}!");
@@ -905,7 +905,7 @@ namespace Albefen
             options.Add(new ValleyChoice("Nen amprende", () => Teach(lessons, then)));
             BattlePanel($"{name} a völ amprende {move.id} ({move.type}" +
                 (move.power > 0 ? $" {move.power}" : "") +
-                $"), ma a cunos già {4} mosse." +
+                $"), ma a cunos già {Creature.MaxMoves} mosse." +
                 (string.IsNullOrEmpty(move.desc) ? "" : "\n" + move.desc) +
                 "\nChe mossa desmentiè?", options.ToArray());
         }
