@@ -49,7 +49,7 @@ namespace Albefen
     string Objective()
     {
         if (progress.party.Count == 0) return "Va dal Prufesur al müseu dla Tur Sivica.";
-        if (zone.id == 5 && !GoalMet(CarsenioEncounter)) return CarsenioObjective;
+        if (zone.id == PisZone && !GoalMet(CarsenioEncounter)) return CarsenioObjective;
         foreach (var goal in Goals)
             if (!GoalMet(goal.Item1))
                 return goal.Item1 == LunabisEncounter && Has(LunabisLegend) ? LunabisClimb : goal.Item2;
@@ -72,11 +72,11 @@ namespace Albefen
                 if (goal.Item1 == LunabisEncounter && !Has(LunabisLegend))
                 {
                     // Not yet found: the place holding its legend is the next place to go.
-                    var summit = data.zones.FirstOrDefault(area => (area.discoveries ?? System.Array.Empty<Discovery>())
+                    var legendZone = data.zones.FirstOrDefault(area => (area.discoveries ?? System.Array.Empty<Discovery>())
                         .Any(site => DiscoveryFlag(site) == LunabisLegend));
                     // If no zone carries that discovery, this falls through to the encounter's own
                     // zone.
-                    if (summit != null) return summit.id;
+                    if (legendZone != null) return legendZone.id;
                 }
                 // The first zone with an entity whose id equals the goal flag.
                 return data.zones.FirstOrDefault(area => area.entities.Any(e => e.id == goal.Item1))?.id ?? -1;
@@ -137,7 +137,7 @@ namespace Albefen
     /// <summary>
     /// True once five or more steps are still queued.
     /// </summary>
-    bool RouteRunning => route.Count >= 5;
+    bool RouteRunning => route.Count >= RunFrom;
 
     /// <summary>
     /// Returns true only when a tap planned a route; holds, drags, HUD presses and idle frames
@@ -424,7 +424,7 @@ namespace Albefen
                 var tex = new Texture2D(RoomTile, RoomTile);
                 tex.filterMode = FilterMode.Point;
                 var pixels = new Color32[RoomTile * RoomTile];
-                var mint = new Color32(0xFF, 0xD6, 0x78, 0xE6);
+                var amber = new Color32(0xFF, 0xD6, 0x78, 0xE6);
                 var shadow = new Color32(0x1B, 0x15, 0x33, 0xA0);
                 for (int y = 0; y < RoomTile; y++)
                 for (int x = 0; x < RoomTile; x++)
@@ -435,12 +435,12 @@ namespace Albefen
                     bool ring = (x == 1 || x == 14 || y == 1 || y == 14) && (x < 5 || x > 10) && (y < 5 || y > 10);
                     bool shade = (x == 2 || x == 13 || y == 2 || y == 13) && (x < 5 || x > 10) && (y < 5 || y > 10) &&
                                  x > 0 && y > 0 && x < 15 && y < 15;
-                    pixels[y * RoomTile + x] = ring ? mint : shade ? shadow : new Color32(0, 0, 0, 0);
+                    pixels[y * RoomTile + x] = ring ? amber : shade ? shadow : new Color32(0, 0, 0, 0);
                 }
                 tex.SetPixels32(pixels);
                 tex.Apply();
                 // Centre pivot, so placing it at World(target) centres it on the tile.
-                routeMarkSprite = Sprite.Create(tex, new Rect(0, 0, 16, 16), Vector2.one * 0.5f, RoomTile);
+                routeMarkSprite = Sprite.Create(tex, new Rect(0, 0, RoomTile, RoomTile), Vector2.one * 0.5f, RoomTile);
             }
             routeMark = NewSprite("Meta dël tòch", routeMarkSprite, 3, transform);
         }
@@ -556,11 +556,11 @@ namespace Albefen
         night = IsNight(hour);
         // Indoors the room knows its own roof; outside it's real rain and real fog
         hud.Daylight = Color.Lerp(Color.white, new Color(light.r, light.g, light.b) * 1.4f, light.a * 1.3f);
-        var now = zone == null || insideBuilding != null ? "" : WeatherFor(zone.id, hour);
+        var weatherNow = zone == null || insideBuilding != null ? "" : WeatherFor(zone.id, hour);
         // The HUD is told only when the weather changes.
-        if (now != weather)
+        if (weatherNow != weather)
         {
-            weather = now;
+            weather = weatherNow;
             hud.SetWeather(weather);
         }
         // The next clock pass is due ten seconds later.
@@ -626,8 +626,8 @@ namespace Albefen
     void SpawnCritters()
     {
         // Every earlier mote is destroyed before new ones are made.
-        foreach (var (shoot, _, _) in critters)
-            if (shoot != null) Destroy(shoot.gameObject);
+        foreach (var (mote, _, _) in critters)
+            if (mote != null) Destroy(mote.gameObject);
         critters.Clear();
         // No motes appear indoors or in rain or snow.
         if (insideBuilding != null || weather == "rain" || weather == "snow") return;
@@ -636,7 +636,7 @@ namespace Albefen
         {
             var mote = NewSprite(night ? "Lüciola" : "Parpajola", night ? pixel : leaf, 0, ambience);
             mote.sortingOrder = night ? 30001 : 29000; // by night they shine over the dark
-            mote.transform.localScale = Vector3.one * (night ? WalkStep : 0.5f);
+            mote.transform.localScale = Vector3.one * (night ? 0.12f : 0.5f);
             mote.color = night ? new Color(1f, 0.95f, 0.45f)
                 : Color.HSVToRGB(Random.value < 0.5f ? 0.13f : Random.Range(0.55f, 0.95f), 0.45f, 1f);
             // Scattered within 7 units of the player, each with a random phase from 0 to 10.

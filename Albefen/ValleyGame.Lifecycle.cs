@@ -62,13 +62,13 @@ public sealed partial class ValleyGame : MonoBehaviour
 			sparkle.transform.localScale = Vector3.one * Mathf.Lerp(0.55f, 1.1f, swell);
 			sparkle.color = Color.Lerp(TrailGold, Color.white, swell);
 		}
-		foreach (var leaf in nuts) {
-			if (leaf == null) continue;
+		foreach (var nut in nuts) {
+			if (nut == null) continue;
 			// The clamped sine raised to the 6th power gives a short peak and a long rest: a sine
-			// of 0.8 gives only about 0.26. Scale grows by gust times WalkStep.
-			var gust = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(now * 1.7f + leaf.transform.position.x)), 6f);
-			leaf.transform.localScale = Vector3.one * (1f + gust * WalkStep);
-			leaf.color = Color.Lerp(Color.white, new Color(1f, 0.95f, 0.8f), gust);
+			// of 0.8 gives only about 0.26. Scale grows by gust times 0.12.
+			var gust = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(now * 1.7f + nut.transform.position.x)), 6f);
+			nut.transform.localScale = Vector3.one * (1f + gust * 0.12f);
+			nut.color = Color.Lerp(Color.white, new Color(1f, 0.95f, 0.8f), gust);
 		}
 		foreach (var mark in auras) {
 			if (mark == null) continue;
@@ -84,7 +84,7 @@ public sealed partial class ValleyGame : MonoBehaviour
 			// Critters wander at less than half speed at night, and each critter's offset keeps
 			// them out of step. The path is a sum of sines around home.
 			var wander = now * (night ? 0.35f : 0.8f) + offset;
-			var path = new Vector2(Mathf.Sin(wander * 1.3f) * 2.2f + Mathf.Sin(wander * 3.1f) * TapTime, Mathf.Cos(wander * 0.9f) * 1.4f);
+			var path = new Vector2(Mathf.Sin(wander * 1.3f) * 2.2f + Mathf.Sin(wander * 3.1f) * 0.4f, Mathf.Cos(wander * 0.9f) * 1.4f);
 			glow.transform.position = home + path;
 			// At night alpha swings between 0.35 and 1. By day only the x scale flickers, between
 			// 0.15 and 0.65.
@@ -117,7 +117,7 @@ public sealed partial class ValleyGame : MonoBehaviour
 	private void Awake()
 	{
 		SetUpFrameRate();
-		data = JsonUtility.FromJson<ValleyData>(Resources.Load<TextAsset>("ValPesio/valley").text);
+		data = JsonUtility.FromJson<ValleyData>(Resources.Load<TextAsset>(ResourcePath + "valley").text);
 		// Taken before any zone loads, so LoadZone can restore it after a building has changed the
 		// background.
 		outdoorBackground = followCamera.backgroundColor;
@@ -255,13 +255,13 @@ public sealed partial class ValleyGame : MonoBehaviour
 		foreach (var creature in progress.reserve) creature.hp = MaxHp(creature);
 		if (loaded.healZone < 0 || loaded.healZone >= data.zones.Length) SetHome();
 		// Save stamps revision 8, so this migration runs at most once for each save.
-		var saveMoved = loaded.mapRevision < 8;
+		var saveMoved = loaded.mapRevision < MapRevision;
 		var clampedDestination = new Vector2Int(loaded.x, loaded.y);
 		if (saveMoved) {
-			var former = data.zones[loaded.healZone];
-			if (former.heals.Length > 0) {
-				progress.healX = former.heals[0].x;
-				progress.healY = former.heals[0].y;
+			var healZone = data.zones[loaded.healZone];
+			if (healZone.heals.Length > 0) {
+				progress.healX = healZone.heals[0].x;
+				progress.healY = healZone.heals[0].y;
 			} else SetHome();
 			var destination = data.zones[loaded.zone];
 			// From revision 4, or for zones above 6, the cell centre is rescaled between metre
@@ -277,7 +277,7 @@ public sealed partial class ValleyGame : MonoBehaviour
 				else clampedDestination = destination.heals.Concat(destination.exits).First().Cell;
 			}
 			// Saves in zone 2 from revisions 4 to 7 are shifted right by 12 cells.
-			if (loaded.zone == 2 && loaded.mapRevision >= 4 && loaded.mapRevision < 8) clampedDestination.x += 12;
+			if (loaded.zone == 2 && loaded.mapRevision >= 4 && loaded.mapRevision < MapRevision) clampedDestination.x += VignaShift;
 		}
 		LoadZone(loaded.zone, clampedDestination);
 		if (saveMoved) {
@@ -313,7 +313,7 @@ public sealed partial class ValleyGame : MonoBehaviour
 
 	public void Save()
 	{
-		progress.mapRevision = 8;
+		progress.mapRevision = MapRevision;
 		progress.zone = zone.id;
 		// Inside a building the outdoor cell is saved instead, because LoadZone always clears
 		// insideBuilding and the player reloads outdoors.
@@ -321,12 +321,11 @@ public sealed partial class ValleyGame : MonoBehaviour
 		progress.x = savedPosition.x;
 		progress.y = savedPosition.y;
 		progress.savedAt = System.DateTime.UtcNow.Ticks;
-		// This local shadows the data field. The same JSON string goes to PlayerPrefs and to
-		// UploadLater.
-		var data = JsonUtility.ToJson(progress);
-		PlayerPrefs.SetString(CurrentSaveKey, data);
+		// The same JSON string goes to PlayerPrefs and to UploadLater.
+		var json = JsonUtility.ToJson(progress);
+		PlayerPrefs.SetString(CurrentSaveKey, json);
 		PlayerPrefs.Save();
-		UploadLater(slot, data);
+		UploadLater(slot, json);
 	}
 
 	private void Update()
@@ -535,13 +534,13 @@ public sealed partial class ValleyGame : MonoBehaviour
 
 	private void AnimateWalker()
 	{
-		// Shadows the progress field. It runs from 1 to 0 over a step, sliding the sprite from
-		// previous to the cell's world position.
-		var progress = Mathf.Clamp01((movingUntil - Time.unscaledTime) / stepDuration);
-		walker.transform.position = Vector3.Lerp(World(cell), previous, progress);
+		// It runs from 1 to 0 over a step, sliding the sprite from previous to the cell's world
+		// position.
+		var remaining = Mathf.Clamp01((movingUntil - Time.unscaledTime) / stepDuration);
+		walker.transform.position = Vector3.Lerp(World(cell), previous, remaining);
 		var facing = direction.x != 0 ? "right" : direction.y < 0 ? "up" : "down";
-		// The walk frame shows only while progress exceeds TapTime, the early part of each step.
-		if (progress > TapTime) facing = facing == "down" ? "walk" : facing + "_walk";
+		// The walk frame shows only while remaining exceeds 0.4, the early part of each step.
+		if (remaining > 0.4f) facing = facing == "down" ? "walk" : facing + "_walk";
 		walker.sprite = art[AvatarKey(this.progress.femaleAvatar) + "_" + facing];
 		walker.flipX = direction.x < 0;
 		// Sorts by row, plus 1, so the walker draws over scenery in its own row.
@@ -564,7 +563,7 @@ public sealed partial class ValleyGame : MonoBehaviour
 					Destroy(loaded);
 				}
 				terrain.Clear();
-				var texture = Resources.Load<Texture2D>("ValPesio/zone" + id);
+				var texture = Resources.Load<Texture2D>(ResourcePath + "zone" + id);
 				// Pixels per unit of texture.width / zone.width make the sprite span exactly
 				// zone.width units.
 				ground = Sprite.Create(texture, new Rect(0f, 0f, texture.width, texture.height), Vector2.one * 0.5f, texture.width / (float)zone.width);
