@@ -210,9 +210,9 @@ namespace Albefen
             // Peak height of the particle arc in px: 57 for ROCA, 40 for ARIA or BOSCH, 16
             // otherwise.
             float arc = pattern == "ROCA" ? 57 : pattern == "ARIA" || pattern == "BOSCH" ? 40 : 16;
-            // When the move did not land, the trail overshoots past the target by BarHeight along
+            // When the move did not land, the trail overshoots past the target by 44 px along
             // the attack direction and ends 26 px higher.
-            Vector2 endpoint = landed ? targetPoint : targetPoint + forward * BarHeight + Vector2.up * 26f;
+            Vector2 endpoint = landed ? targetPoint : targetPoint + forward * 44f + Vector2.up * 26f;
             float duration = melee ? .26f : .38f;
             for (float time = 0f; time < duration; time += Time.unscaledDeltaTime)
             {
@@ -418,7 +418,7 @@ namespace Albefen
         private void BuildBestiary()
         {
             bestiaryRoot = Box("Bestiary", safeArea, Night).rectTransform;
-            Attach(bestiaryRoot, Vector2.zero, Vector2.one, new Vector2(0, BarHeight), new Vector2(0, -44));
+            Attach(bestiaryRoot, Vector2.zero, Vector2.one, new Vector2(0, BarHeight), new Vector2(0, -BarHeight));
             Attach(BestiaryLabel("Bestiari dla valada", bestiaryRoot, 26, Cream).rectTransform,
                 Vector2.up, Vector2.one, new Vector2(16f, -46f), new Vector2(-16f, -10f));
             bestiaryCount = BestiaryLabel("", bestiaryRoot, 13, Mist);

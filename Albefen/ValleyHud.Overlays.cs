@@ -261,7 +261,7 @@ namespace Albefen
             // Icons are loaded before any row exists, so TypeIcon can find them in typeIcons.
             LoadTypeIcons();
             typesRoot = Box("Type chart", safeArea, Night).rectTransform;
-            Attach(typesRoot, Vector2.zero, Vector2.one, new Vector2(0, BarHeight), new Vector2(0, -44));
+            Attach(typesRoot, Vector2.zero, Vector2.one, new Vector2(0, BarHeight), new Vector2(0, -BarHeight));
             Attach(TypesLabel("Tipi e debuleze", typesRoot, 26, Cream, TextAnchor.MiddleLeft).rectTransform,
                 Vector2.up, Vector2.one, new Vector2(16, -46), new Vector2(-150, -10));
             typesNotes = TypesLabel("", typesRoot, 12, Mist);
@@ -284,7 +284,7 @@ namespace Albefen
             Attach(typesTable, Vector2.zero, Vector2.one, new Vector2(16, 82), new Vector2(-16, -96));
             // The picked type's offence and defence, in a footer under the table.
             var footer = Box("Picked type", typesRoot, Cream).rectTransform;
-            Attach(footer, Vector2.zero, Vector2.right, new Vector2(16, 10), new Vector2(-16, BestiaryTileHeight));
+            Attach(footer, Vector2.zero, Vector2.right, new Vector2(16, 10), new Vector2(-16, 74));
             typesAttack = TypesLabel("", footer, 15, Ink);
             Attach(typesAttack.rectTransform, new Vector2(0, 0.5f), Vector2.one, new Vector2(12, 0), new Vector2(-12, -4));
             typesDefence = TypesLabel("", footer, 15, Ink);
@@ -325,7 +325,7 @@ namespace Albefen
             // collects the defenders it beats. A triple ("A", "B", 2) puts an A icon in B's hitBy
             // and a B icon in A's hits. Factors of 1 or below appear in neither, and Distinct
             // drops repeated pairs.
-            foreach (var hit in typeFactors.Where(factor => factor.Item2 == type && factor.Item3 > 1).Select(factor => factor.Item1).Distinct()) row.hitBy.Add(TypeIcon(hit, row.band.transform));
+            foreach (var attacker in typeFactors.Where(factor => factor.Item2 == type && factor.Item3 > 1).Select(factor => factor.Item1).Distinct()) row.hitBy.Add(TypeIcon(attacker, row.band.transform));
             foreach (var target in typeFactors.Where(factor => factor.Item1 == type && factor.Item3 > 1).Select(factor => factor.Item2).Distinct()) row.hits.Add(TypeIcon(target, row.band.transform));
             // The dash labels are always created, even when empty, so FitTypes can place them.
             row.noneBy = TypesLabel(row.hitBy.Count == 0 ? "—" : "", row.band.transform, 16, Mist, TextAnchor.MiddleRight);
@@ -374,10 +374,10 @@ namespace Albefen
             if (size == typesSize) return;
             typesSize = size;
             var rows = typeRows.Count;
-            // The icon size is the row height less 6, kept between 14 and BarHeight. For a
+            // The icon size is the row height less 6, kept between 14 and 44. For a
             // 400-unit table with 18 rows, that is 400/18 − 6 ≈ 16.2, and the gap is max(2, 1.94)
             // = 2.
-            float square = Mathf.Clamp(size.y / rows - 6, 14, BarHeight);
+            float square = Mathf.Clamp(size.y / rows - 6, 14, 44);
             float gap = Mathf.Max(2, square * 0.12f);
             for (var index = 0; index < rows; index++)
             {

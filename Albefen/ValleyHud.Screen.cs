@@ -107,7 +107,7 @@ namespace Albefen
             // The battle scene: a sky above the meadow, two platforms, the two creatures and their boards.
             scene = New("Battle screen", safeArea).GetComponent<RectTransform>();
             // The scene begins under the top bar, so names and boards are never covered by it.
-            Attach(scene, Vector2.zero, Vector2.one, new Vector2(0, BarHeight), new Vector2(0, -44));
+            Attach(scene, Vector2.zero, Vector2.one, new Vector2(0, BarHeight), new Vector2(0, -BarHeight));
             sky = New("Sky", scene, typeof(RawImage)).GetComponent<RawImage>();
             // With raycasting off, the sky does not take taps meant for the controls on top of it.
             sky.raycastTarget = false;
@@ -203,7 +203,7 @@ namespace Albefen
                 directionPad = CreateDirectionPad(safeArea, direction, interact);
 
             survey = Frame("Map", safeArea);
-            Attach(survey, Vector2.zero, Vector2.one, new Vector2(8, 166), new Vector2(-8, -52));
+            Attach(survey, Vector2.zero, Vector2.one, new Vector2(Gap, 166), new Vector2(-Gap, -52));
             surveyContent = New("Map content", survey).GetComponent<RectTransform>();
             Attach(surveyContent, Vector2.zero, Vector2.one, new Vector2(12, 12), new Vector2(-12, -12));
             surveyImage = New("Zone terrain", surveyContent, typeof(Image), typeof(AspectRatioFitter)).GetComponent<Image>();
@@ -536,10 +536,10 @@ namespace Albefen
                 ? Mathf.Clamp(20 + lines * 23, 106, 220)
                 : Mathf.Clamp(30 + lines * 23 + (speaker.text.Length > 0 ? 20 : 0), 96, 330);
             // Outside the story view the box sits 52 units up, clear of the bottom bar.
-            float bottom = storyView ? 8 : 52;
+            float bottom = storyView ? Gap : 52;
             // A compact box with a menu narrows to the left 53 percent, leaving the right side for
             // the choices.
-            Attach(box, Vector2.zero, new Vector2(compact && hasMenu ? 0.53f : 1, 0), new Vector2(8, bottom), new Vector2(-8, bottom + height));
+            Attach(box, Vector2.zero, new Vector2(compact && hasMenu ? 0.53f : 1, 0), new Vector2(Gap, bottom), new Vector2(-Gap, bottom + height));
             Attach(body.rectTransform, Vector2.zero, Vector2.one, new Vector2(icon == null ? 18 : 102, 12),
                 new Vector2(onlyContinue ? -44 : -18, speaker.text.Length > 0 ? -30 : -12));
             // Rows are rebuilt before RefreshHints, so the hint sees the new menu state.

@@ -291,14 +291,14 @@ namespace Albefen
                 // shortName is used when present, otherwise the full name, for the button, the pin
                 // and the label alike.
                 string shown = atlasZones[zone].shortName ?? atlasZones[zone].name;
-                UnityEngine.UI.Button row = MakeButton(shown, atlasList,
+                UnityEngine.UI.Button entry = MakeButton(shown, atlasList,
                     () => SelectAtlasEntry(id), AtlasPaper, Ink, 14);
-                Text previous = row.GetComponentInChildren<Text>();
-                previous.alignment = TextAnchor.MiddleLeft;
-                FitAtlasLabel(previous, 8, 14);
-                Attach(previous.rectTransform, Vector2.zero, Vector2.one,
+                Text caption = entry.GetComponentInChildren<Text>();
+                caption.alignment = TextAnchor.MiddleLeft;
+                FitAtlasLabel(caption, 8, 14);
+                Attach(caption.rectTransform, Vector2.zero, Vector2.one,
                     new Vector2(5f, 0f), new Vector2(-5f, 0f));
-                atlasEntries[zone] = row;
+                atlasEntries[zone] = entry;
                 atlasPins[zone] = Box("Position " + shown, atlasPlot, AtlasGreen);
                 atlasPins[zone].raycastTarget = false;
                 Image labelBox = Box("Label " + shown, atlasPlot, AtlasPaper);
