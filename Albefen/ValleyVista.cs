@@ -206,18 +206,18 @@ namespace Albefen
         {
             // Each view is a text asset whose bytes are an encoded image, found under this folder
             // by its key.
-            TextAsset bytes = Resources.Load<TextAsset>("ValPesio/views/" + key);
-            if (bytes == null) return false;
+            TextAsset asset = Resources.Load<TextAsset>("ValPesio/views/" + key);
+            if (asset == null) return false;
             // LoadImage resizes this 2×2 placeholder to the image's own size, which is then
             // checked against W×H.
             Texture2D picture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            bool ok = picture.LoadImage(bytes.bytes) && picture.width == W && picture.height == H;
+            bool ok = picture.LoadImage(asset.bytes) && picture.width == W && picture.height == H;
             // GetPixels32 returns rows from the bottom up, so i / W counts rows from the bottom in
             // still and frame, while Put, Blend and Mist flip their y to count from the top.
             if (ok) still = picture.GetPixels32();
             // Only the pixel array is kept; the temporary texture and the asset are released.
             Destroy(picture);
-            Resources.UnloadAsset(bytes);
+            Resources.UnloadAsset(asset);
             return ok;
         }
 
@@ -294,15 +294,15 @@ namespace Albefen
         void Daylight(float hour, string weather)
         {
             // Finds the last table row at or below hour, stopping at the second-to-last row so
-            // that day + 1 stays in range. For example, 7.5 stops at the 6.5 row and f = (7.5 -
+            // that row + 1 stays in range. For example, 7.5 stops at the 6.5 row and f = (7.5 -
             // 6.5) / (8.5 - 6.5) = 0.5, halfway from dawn to morning. Hours below 0 or from 24 up
             // clamp to the ends of the table.
-            int day = 0;
-            while (day < Hours.Length - 2 && hour >= Hours[day + 1].Item1) day++;
-            float f = Mathf.InverseLerp(Hours[day].Item1, Hours[day + 1].Item1, hour);
-            skyTop = Color32.Lerp(Hex(Hours[day].Item2), Hex(Hours[day + 1].Item2), f);
-            skyLow = Color32.Lerp(Hex(Hours[day].Item3), Hex(Hours[day + 1].Item3), f);
-            light = Color32.Lerp(Hex(Hours[day].Item4), Hex(Hours[day + 1].Item4), f);
+            int row = 0;
+            while (row < Hours.Length - 2 && hour >= Hours[row + 1].Item1) row++;
+            float f = Mathf.InverseLerp(Hours[row].Item1, Hours[row + 1].Item1, hour);
+            skyTop = Color32.Lerp(Hex(Hours[row].Item2), Hex(Hours[row + 1].Item2), f);
+            skyLow = Color32.Lerp(Hex(Hours[row].Item3), Hex(Hours[row + 1].Item3), f);
+            light = Color32.Lerp(Hex(Hours[row].Item4), Hex(Hours[row + 1].Item4), f);
             night = hour >= 20f || hour < 6f;
             // rain, snow and fog grey the sky, darker at night
             if (weather == "") return;
@@ -380,13 +380,13 @@ namespace Albefen
                 if (still[Mathf.Min(i, still.Length - 1)].a == Sky) stars.Add(i);
             }
             // one star dips now and then, unevenly
-            const string col = "#c9d3fa", col2 = "#fff3c4";
+            const string cold = "#c9d3fa", warm = "#fff3c4";
             moving.Add(t =>
             {
                 // A star is hidden while its sine is at or below -0.6, about 30% of each cycle, at
                 // 1.3 to 5.3 radians a second. Every seventh star takes the warm colour.
                 for (int k = 0; k < stars.Count; k++)
-                    if (Mathf.Sin(t * (1.3f + k % 5) + k) > -0.6f) frame[stars[k]] = (k % 7 == 0 ? Hex(col2) : Hex(col));
+                    if (Mathf.Sin(t * (1.3f + k % 5) + k) > -0.6f) frame[stars[k]] = (k % 7 == 0 ? Hex(warm) : Hex(cold));
             });
         }
 
@@ -409,7 +409,7 @@ namespace Albefen
 
         void Ripple(float t)
         {
-            int row = (int)(t * MoveEvery) * 31; // the sparkles repick only now and then
+            int pick = (int)(t * MoveEvery) * 31; // the sparkles repick only now and then
             int wind = (int)(t * CrestEvery);
             foreach (int i in rippling)
             {
@@ -423,7 +423,7 @@ namespace Albefen
                 Color32 c = still[from >= 0 && from < still.Length && still[from].a == Water ? from : i];
                 // x / 2 makes each sparkle two pixels wide; about 1.2% of water pixels sparkle,
                 // repicked five times a second.
-                frame[i] = Hash(x / 2 * 71 + y * 1237 + row) > 0.988f ? Color32.Lerp(c, light, 0.5f) : c;
+                frame[i] = Hash(x / 2 * 71 + y * 1237 + pick) > 0.988f ? Color32.Lerp(c, light, 0.5f) : c;
             }
         }
 
@@ -564,7 +564,7 @@ namespace Albefen
         /// Maps n to 0..1 with an integer hash. The multiplications wrap in unchecked arithmetic
         /// and the mask drops the sign bit, so the same n gives the same value on every run.
         /// </summary>
-        static float Hash(int n) { n = (n << 13) ^ n; return (float)((n * (n * n * 15731 + 789221) + 1376312589) & 0x7fffffff) / 2147483647f; }
+        static float Hash(int n) { n = (n << 13) ^ n; return ((n * (n * n * 15731 + 789221) + 1376312589) & 0x7fffffff) / 2147483647f; }
 
         static Color32 Hex(string hex)
         {
