@@ -256,7 +256,7 @@ public sealed partial class ValleyGame : MonoBehaviour
 		if (loaded.healZone < 0 || loaded.healZone >= data.zones.Length) SetHome();
 		// Save stamps revision 8, so this migration runs at most once for each save.
 		var saveMoved = loaded.mapRevision < MapRevision;
-		var clampedDestination = new Vector2Int(loaded.x, loaded.y);
+		var arrival = new Vector2Int(loaded.x, loaded.y);
 		if (saveMoved) {
 			var healZone = data.zones[loaded.healZone];
 			if (healZone.heals.Length > 0) {
@@ -270,20 +270,20 @@ public sealed partial class ValleyGame : MonoBehaviour
 			// point.
 			if (loaded.mapRevision < 5) {
 				if (loaded.mapRevision >= 4 || loaded.zone > 6)
-					clampedDestination = new Vector2Int(
-						Mathf.FloorToInt(((clampedDestination.x + 0.5f) * destination.previousMetres + destination.previousOffsetX) / destination.metres),
-						Mathf.FloorToInt(((clampedDestination.y + 0.5f) * destination.previousMetres + destination.previousOffsetY) / destination.metres));
-				else if (loaded.zone == 0) clampedDestination = MigratePosition(destination, clampedDestination);
-				else clampedDestination = destination.heals.Concat(destination.exits).First().Cell;
+					arrival = new Vector2Int(
+						Mathf.FloorToInt(((arrival.x + 0.5f) * destination.previousMetres + destination.previousOffsetX) / destination.metres),
+						Mathf.FloorToInt(((arrival.y + 0.5f) * destination.previousMetres + destination.previousOffsetY) / destination.metres));
+				else if (loaded.zone == 0) arrival = MigratePosition(destination, arrival);
+				else arrival = destination.heals.Concat(destination.exits).First().Cell;
 			}
 			// Saves in zone 2 from revisions 4 to 7 are shifted right by 12 cells.
-			if (loaded.zone == 2 && loaded.mapRevision >= 4 && loaded.mapRevision < MapRevision) clampedDestination.x += VignaShift;
+			if (loaded.zone == 2 && loaded.mapRevision >= 4 && loaded.mapRevision < MapRevision) arrival.x += VignaShift;
 		}
-		LoadZone(loaded.zone, clampedDestination);
+		LoadZone(loaded.zone, arrival);
 		if (saveMoved) {
 			// ReachableArrival moves the point onto a reachable cell. Setting previous to the same
 			// position stops AnimateWalker from sliding in from elsewhere.
-			cell = ReachableArrival(clampedDestination);
+			cell = ReachableArrival(arrival);
 			walker.transform.position = previous = World(cell);
 			Save();
 		}
